@@ -242,15 +242,15 @@ namespace obriLor.iMCs04
 
       switch (status)
       {
-        case UUSBD.Status.Connected:
+        case UUSBD.Status.OK:
           {
             return ConnectionStatus.Connected;
           }
-        case UUSBD.Status.NotConnected:
+        case UUSBD.Status.NotOpen:
           {
             return ConnectionStatus.NoConnected;
           }
-        case UUSBD.Status.Removed:
+        case UUSBD.Status.NoDevice:
           {
             return ConnectionStatus.Removed;
           }
