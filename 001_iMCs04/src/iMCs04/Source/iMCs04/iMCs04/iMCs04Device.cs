@@ -135,7 +135,7 @@ namespace obriLor.iMCs04
       }
       catch (Exception ex)
       {
-        ID = _last_id;
+        _id = _last_id;
         throw ex;
       }
     }
