@@ -49,6 +49,9 @@ namespace obriLor.iMCs04.Tests
       Assert.True(usb.OpenMask());
       Assert.True(usb.Reset());
       Assert.Equal(UUSBD.Status.OK, usb.Check());
+      Assert.True(usb.PipeOpen(2));
+      byte[] longer = new byte[65];
+      Assert.False(usb.Read(2, ref longer)); // ボードは 64 バイトしか返さない
       usb.Close();
       Assert.Equal(UUSBD.Status.NotOpen, usb.Check());
     }

@@ -290,7 +290,7 @@ namespace obriLor
 				fixed(byte *pDat = in_readData)
 				{
 					int pReadSize = 0;
-					return ReadFile(PipeHandles[in_pipeNo], pDat, in_readData.Length, &pReadSize, 0);
+					return ReadFile(PipeHandles[in_pipeNo], pDat, in_readData.Length, &pReadSize, 0) && pReadSize == in_readData.Length;
 				}
 			}
 			catch(Exception e)

@@ -168,10 +168,10 @@ namespace obriLor.iMCs04
           device.PipeOpen(PipeEPOut);
           device.PipeOpen(PipeMonIn);
           device.PipeOpen(PipeMonOut);
-          device.Read(PipeEPIn, ref status);
+          bool read = device.Read(PipeEPIn, ref status);
           Status st = Status.GetValueFromByteArray(status);
           Console.WriteLine("Find Device ID = " + st.MagicNo.ToString());
-          if (st.MagicNo == ID)
+          if (read && st.MagicNo == ID)
           {
             _isOpen = true;
             _device = device;
