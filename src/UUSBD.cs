@@ -201,7 +201,7 @@ namespace obriLor
 			// 接続は切れているか（接続OK:0、接続NG:2）
 			try
 			{
-				if((short)Check() == 0)
+				if(Check() == Status.OK)
 				{
 					Uusbd_Close(UsbHandle);
 					if(UsbHandle != new IntPtr(INVALID_HANDLE_VALUE))
@@ -268,7 +268,7 @@ namespace obriLor
 			if(PipeStatus[in_target] == true)
 			{
 				// 接続は切れているか（接続OK:0、接続NG:2）
-				if((short)Check() == 0)
+				if(Check() == Status.OK)
 				{
 					bool abRet = Uusbd_AbortPipe(PipeHandles[in_target]);
 					PipeHandles[in_target] = new IntPtr(INVALID_HANDLE_VALUE);
