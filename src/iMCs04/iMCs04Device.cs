@@ -18,7 +18,7 @@ namespace obriLor.iMCs04
     // フィールド
     // ++++++++++++++++++++++++++++++++++++++++++++++
 
-    private const int InterfaceCodeVendor = 7;
+    private const int NumberOfPipe = 7;
     private const byte PipeEPIn = 2;
     private const byte PipeEPOut = 1;
     private const byte PipeMonIn = 3;
@@ -161,7 +161,7 @@ namespace obriLor.iMCs04
       //UUSBD形式で開く
       while (true)
       {
-        device = new UUSBD(InterfaceCodeVendor);
+        device = new UUSBD(NumberOfPipe);
         if (device.Open())
         {
           device.PipeOpen(PipeEPIn);
