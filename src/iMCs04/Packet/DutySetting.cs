@@ -69,7 +69,7 @@ namespace obriLor.iMCs04.Packet
     {
       get
       {
-        return Convert.ToDouble(CN101) / 500.0;
+        return CN101 / 500.0;
       }
       set
       {
@@ -132,7 +132,7 @@ namespace obriLor.iMCs04.Packet
     {
       get
       {
-        return Convert.ToDouble(CN102) / 500.0;
+        return CN102 / 500.0;
       }
       set
       {
@@ -195,7 +195,7 @@ namespace obriLor.iMCs04.Packet
     {
       get
       {
-        return Convert.ToDouble(CN103) / 500.0;
+        return CN103 / 500.0;
       }
       set
       {
@@ -258,7 +258,7 @@ namespace obriLor.iMCs04.Packet
     {
       get
       {
-        return Convert.ToDouble(CN104) / 500.0;
+        return CN104 / 500.0;
       }
       set
       {
